@@ -22,7 +22,7 @@ var player = new GameObject("Player", typeof(VisEquipment), typeof(Player)).GetC
 ItemDrop.ItemData Give(string prefab, string name, Type type, int stack = 1, float armor = 0)
 {
     var go = new GameObject(prefab, typeof(ItemDrop)); var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
-    shared.m_name = name; shared.m_itemType = type; shared.m_armor = armor; shared.m_maxStackSize = stack; shared.m_icons = new[] { new Sprite { name = prefab } };
+    shared.m_name = "$" + prefab; Localization.instance.AddWord(prefab, name); shared.m_itemType = type; shared.m_armor = armor; shared.m_maxStackSize = stack; shared.m_icons = new[] { new Sprite { name = prefab } };
     return player.GetInventory().AddItem(go, stack);
 }
 var sword = Give("SwordIron", "Iron sword", Type.OneHandedWeapon);
@@ -39,7 +39,7 @@ Engine.Frames(5);
 
 Console.WriteLine("Ready: " + Plugin.Ready);
 Console.WriteLine("Config: " + Plugin.Instance.Config.ConfigFilePath);
-Console.WriteLine("Worn: " + string.Join(", ", player.GetInventory().GetEquippedItems().Select(i => i.m_shared.m_name)));
+Console.WriteLine("Worn: " + string.Join(", ", player.GetInventory().GetEquippedItems().Select(i => Localization.instance.Localize(i.m_shared.m_name))));
 Console.WriteLine("Armour " + player.GetBodyArmor() + ", equipment weight " + player.GetEquipmentWeight() + ", backpack rows " + player.GetInventory().GetHeight());
 var panel = gui.GetComponentsInChildren<Transform>().First(t => t.name == "RPG Equipment");
 Console.WriteLine("Panel shown: " + panel.gameObject.activeInHierarchy);
