@@ -42,6 +42,12 @@ Console.WriteLine("Config: " + Plugin.Instance.Config.ConfigFilePath);
 Console.WriteLine("Worn: " + string.Join(", ", player.GetInventory().GetEquippedItems().Select(i => Localization.instance.Localize(i.m_shared.m_name))));
 Console.WriteLine("Armour " + player.GetBodyArmor() + ", equipment weight " + player.GetEquipmentWeight() + ", backpack rows " + player.GetInventory().GetHeight());
 var panel = gui.GetComponentsInChildren<Transform>().First(t => t.name == "RPG Equipment");
+// The player clicks the empty first quick slot, turns the picker's page and chooses the mead.
+void Press(Func<GameObject, string> text, string wanted) => Engine.Click(panel.GetComponentsInChildren<InventoryElement>().Select(e => e.gameObject)
+    .Concat(panel.GetComponentsInChildren<UnityEngine.UI.Button>().Select(b => b.gameObject)).First(g => text(g) == wanted));
+Press(g => g.GetComponent<InventoryElement>()?.m_tooltip.m_text.Split('\n')[0], "Quick 1");
+foreach (var choice in new[] { ">", "Minor healing mead x10" }) Press(g => g.GetComponentsInChildren<TMPro.TMP_Text>().FirstOrDefault()?.text, choice);
+Engine.Frames(3);
 Console.WriteLine("Panel shown: " + panel.gameObject.activeInHierarchy);
 foreach (var slot in panel.GetComponentsInChildren<InventoryElement>())
     Console.WriteLine("  " + slot.m_tooltip.m_text.Split('\n')[0].PadRight(16) + (slot.m_icon.enabled ? slot.m_icon.sprite.name : "-"));

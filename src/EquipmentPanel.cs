@@ -232,7 +232,7 @@ namespace RPGEquipment
                 // An empty set slot opens the picker; a filled one switches to that set instead.
                 if (slot.Item == null) OpenPicker(slot); else WeaponSets.Switch(player, slot.Set, false); RefreshNow(); return;
             }
-            if (slot.Quick >= 0) { Plugin.UseQuick(player, slot.Quick); RefreshNow(); return; }
+            if (slot.Quick >= 0 && slot.Item != null) { Plugin.UseQuick(player, slot.Quick); RefreshNow(); return; }
             if (slot.Item == null) { OpenPicker(slot); return; }
             // An equipped item that left the backpack is not unequipped from here.
             if (!player.GetInventory().ContainsItem(slot.Item)) return;
@@ -292,7 +292,7 @@ namespace RPGEquipment
             Button(picker, (ctrl ? "+ " : "") + "Ctrl", 10, 41, 88, 26, () => { ctrl = !ctrl; DrawKeys(); });
             Button(picker, (alt ? "+ " : "") + "Alt", 106, 41, 88, 26, () => { alt = !alt; DrawKeys(); });
             Button(picker, (shift ? "+ " : "") + "Shift", 202, 41, 88, 26, () => { shift = !shift; DrawKeys(); });
-            // Sixteen keys per page in a 4 x 4 grid; with 40 choices that is 3 pages.
+            // Sixteen keys per page in a 4 x 4 grid; with 42 choices that is 3 pages.
             int pages = (int)Math.Ceiling(KeyBindings.Choices.Length / 16.0); keyPage = Math.Max(0, Math.Min(keyPage, pages - 1));
             // SetKey returns null on success; any other value is a message shown in place, leaving
             // the key page open. Modifiers are always stored as their left-hand keys.

@@ -28,6 +28,8 @@ public class KeyTests
         Assert.Equal(3, mead.m_stack);
         Host.Click("Quick 1", Right.Right); Host.Choose("Unbind");
         Assert.Equal("Set key", Host.Plugin.KeyLabel(0));
+        Host.Click("Quick 2"); Host.Choose("MeadHealth x3");
+        Assert.Equal((null, "MeadHealth"), (Host.Shown("Quick 1"), Host.Shown("Quick 2")));
     }
 
     [Fact]
