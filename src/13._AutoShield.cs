@@ -112,12 +112,13 @@ namespace RPGEquipment
     {
         /// <summary>
         /// Runs last, so __result already reflects the other prefixes, such as the accessory slot
-        /// check.
+        /// check. An equip without effects re-equips saved or previous items (load, restore), which
+        /// is not the player's choice.
         /// </summary>
         [HarmonyPriority(Priority.Last)]
-        static void Postfix(Humanoid __instance,ItemDrop.ItemData __0,bool __result)
+        static void Postfix(Humanoid __instance,ItemDrop.ItemData __0,bool __1,bool __result)
         {
-            AutoShield.Equipped(__instance as Player,__0,__result);
+            if(__1)AutoShield.Equipped(__instance as Player,__0,__result);
         }
     }
 

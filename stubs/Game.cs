@@ -218,7 +218,7 @@ public class Humanoid : MonoBehaviour
     protected HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
     protected VisEquipment m_visEquipment;
     public float m_health = 100f;
-    public bool m_attacking, m_dodging, m_teleporting, m_inCutscene, m_minorAction, m_swimming, m_onGround = true;
+    public bool m_attacking, m_dodging, m_teleporting, m_inCutscene, m_swimming, m_onGround = true;
 
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData LeftItem => m_leftItem;
@@ -229,7 +229,7 @@ public class Humanoid : MonoBehaviour
     public bool InCutscene() => m_inCutscene;
     public bool InAttack() => m_attacking;
     public bool InDodge() => m_dodging;
-    public bool InMinorAction() => m_minorAction;
+    public virtual bool InMinorAction() => false;
     public bool IsSwimming() => m_swimming;
     public bool IsOnGround() => m_onGround;
     /// <summary>The native equipment slots: both hands, the four armour pieces, one utility and one trinket.</summary>
@@ -349,6 +349,8 @@ public class Player : Humanoid
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         { if (item.m_shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect); inventory.RemoveItem(item, 1); }
     }
+    /// <summary>A queued equip is the player's minor action until it is done.</summary>
+    public override bool InMinorAction() => m_actionQueue.Count > 0;
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => item != null && m_actionQueue.Any(a => a.Item == item);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_actionQueue.RemoveAll(a => a.Item == item);
     public void ClearActionQueue() => m_actionQueue.Clear();

@@ -30,6 +30,9 @@ public class WeaponSetTests
         Host.Choose("Equip 2 [Alt + 2]");
         Assert.Same(axe, player.RightItem);
         Assert.Contains("Active 2 [Alt + 2]", Host.Texts);
+        Engine.Press(KeyCode.Alpha1); Engine.Press(KeyCode.Alpha2, KeyCode.LeftAlt); Engine.Frames(5);
+        Assert.Contains("Finish your current action before changing sets.", Host.Messages);
+        Assert.Same(sword, player.RightItem);
     }
 
     static bool RefuseShields(ItemDrop.ItemData __0, ref bool __result) { if (__0.m_shared.m_itemType != Type.Shield) return true; __result = false; return false; }
@@ -69,5 +72,10 @@ public class WeaponSetTests
         player.UnequipAllItems();
         Engine.Press(KeyCode.Alpha1); player.m_attacking = true; Engine.Frames(5);
         Assert.Null(player.RightItem); Assert.Null(player.LeftItem);
+        player.m_attacking = false; player.EquipItem(shield); WeaponSets.Assign(player, 0, true, player.Give("ShieldBronze", Type.Shield));
+        var pkg = new ZPackage(); player.Save(pkg); pkg.SetPos(0);
+        var loaded = Host.Spawn(); loaded.Load(pkg); loaded.UnequipAllItems();
+        Engine.Press(KeyCode.Alpha1); Engine.Frames(5);
+        Assert.Equal("ShieldBronze", loaded.LeftItem.m_shared.m_name);
     }
 }
