@@ -229,7 +229,6 @@ public class Humanoid : MonoBehaviour
     public bool InCutscene() => m_inCutscene;
     public bool InAttack() => m_attacking;
     public bool InDodge() => m_dodging;
-    public virtual bool InMinorAction() => false;
     public bool IsSwimming() => m_swimming;
     public bool IsOnGround() => m_onGround;
     /// <summary>The native equipment slots: both hands, the four armour pieces, one utility and one trinket.</summary>
@@ -350,7 +349,7 @@ public class Player : Humanoid
         { if (item.m_shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect); inventory.RemoveItem(item, 1); }
     }
     /// <summary>A queued equip is the player's minor action until it is done.</summary>
-    public override bool InMinorAction() => m_actionQueue.Count > 0;
+    public bool InMinorAction() => m_actionQueue.Count > 0;
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => item != null && m_actionQueue.Any(a => a.Item == item);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_actionQueue.RemoveAll(a => a.Item == item);
     public void ClearActionQueue() => m_actionQueue.Clear();
