@@ -5,7 +5,7 @@ using HarmonyLib;
 using BepInEx;
 
 namespace RPGEquipment {
-    // V31.4: independently select whether a belt or another utility item is worn visually.
+    // Independently select whether a belt or another utility item is worn visually.
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.SetupVisEquipment))]
     static class UtilityVisuals {
         /// <summary>
