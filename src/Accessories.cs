@@ -265,8 +265,8 @@ namespace RPGEquipment
             return true;
         }
 
-        static System.Reflection.MethodInfo U;
-        static readonly MethodInfo Fallback=AccessTools.Method(typeof(Accessories),"KeepPrevious");
+        static MethodInfo UnequipItem;
+        static readonly MethodInfo KeepPrevious=AccessTools.Method(typeof(Accessories),"KeepPrevious");
         /// <summary>
         /// Replaces the two native UnequipItem calls on the utility and trinket fields with
         /// KeepPrevious, so equipping a new accessory keeps the old one worn. The two calls are
@@ -276,13 +276,13 @@ namespace RPGEquipment
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var list=instructions.ToList(); int replaced=0;
-            if(U==null)U=AccessTools.Method(typeof(Humanoid),"UnequipItem");
+            if(UnequipItem==null)UnequipItem=AccessTools.Method(typeof(Humanoid),"UnequipItem");
             for(int i=2;i<list.Count;i++)
-                if(list[i].Calls(U)&&list[i-2].opcode==OpCodes.Ldfld&&
+                if(list[i].Calls(UnequipItem)&&list[i-2].opcode==OpCodes.Ldfld&&
                     (Equals(list[i-2].operand,Accessories.Utility)||Equals(list[i-2].operand,Accessories.Trinket))){
                     // KeepPrevious is static with the same arguments as the instance call, so the
                     // instance already on the stack becomes its first argument.
-                    list[i].opcode=OpCodes.Call;list[i].operand=Fallback;replaced++;
+                    list[i].opcode=OpCodes.Call;list[i].operand=KeepPrevious;replaced++;
                 }
             if(replaced!=2)throw new InvalidOperationException("Expected exactly two native accessory replacement calls.");
             return list;

@@ -15,7 +15,7 @@ namespace RPGEquipment {
         /// other primary must be in the right hand with the saved off-hand, or nothing, in the
         /// left. A saved off-hand that cannot be resolved means no match.
         /// </summary>
-        internal static bool Matches(Player p,int set){var j=Get(p,set,false);var off=Get(p,set,true);if(j==null||(!string.IsNullOrEmpty(Saved(p,set,true))&&off==null))return false;return LeftPrimary(j)?ReferenceEquals(p.LeftItem,j)&&p.RightItem==null:ReferenceEquals(p.RightItem,j)&&ReferenceEquals(p.LeftItem,off);}
+        internal static bool Matches(Player p,int set){var primary=Get(p,set,false);var off=Get(p,set,true);if(primary==null||(!string.IsNullOrEmpty(Saved(p,set,true))&&off==null))return false;return LeftPrimary(primary)?ReferenceEquals(p.LeftItem,primary)&&p.RightItem==null:ReferenceEquals(p.RightItem,primary)&&ReferenceEquals(p.LeftItem,off);}
         internal static bool Switch(Player p,int set,bool toggle=false){
             // Pending automatic shield actions are cancelled before anything else. The flag blocks
             // re-entry while a switch is in progress.
@@ -24,8 +24,8 @@ namespace RPGEquipment {
             if(!CanChange(p)){Plugin.Message("Finish your current action before changing sets.");return false;}
             // Stowing a set that already matches skips the usability check, so even damaged held
             // items can still be put away.
-            var j=Get(p,set,false);var off=Get(p,set,true);bool match=Matches(p,set);if(!match||!toggle)if(!Usable(p,j)||(!string.IsNullOrEmpty(Saved(p,set,true))&&!Usable(p,off))){Plugin.Message("Set "+(set+1)+": assigned item missing, ambiguous or broken. Check your backpack and reassign if needed.");return false;}
-            if(!WeaponSetRules.Pair((int)j.m_shared.m_itemType,(int?)off?.m_shared.m_itemType??0)){Plugin.Message("This weapon and off-hand combination is unsupported.");return false;}
+            var primary=Get(p,set,false);var off=Get(p,set,true);bool match=Matches(p,set);if(!match||!toggle)if(!Usable(p,primary)||(!string.IsNullOrEmpty(Saved(p,set,true))&&!Usable(p,off))){Plugin.Message("Set "+(set+1)+": assigned item missing, ambiguous or broken. Check your backpack and reassign if needed.");return false;}
+            if(!WeaponSetRules.Pair((int)primary.m_shared.m_itemType,(int?)off?.m_shared.m_itemType??0)){Plugin.Message("This weapon and off-hand combination is unsupported.");return false;}
             if(match&&!toggle)return true;
             // The current hands are captured first so a failed switch can restore them.
             var oldRight=p.RightItem;var oldLeft=p.LeftItem;switching=true;
@@ -37,7 +37,7 @@ namespace RPGEquipment {
                 // into the new layout.
                 if(p.LeftItem!=null)p.UnequipItem(p.LeftItem,false);
                 if(p.RightItem!=null)p.UnequipItem(p.RightItem,false);
-                if(!p.EquipItem(j,true))throw new InvalidOperationException("Native primary equip rejected.");
+                if(!p.EquipItem(primary,true))throw new InvalidOperationException("Native primary equip rejected.");
                 // An equip of the primary can already place the off-hand, so it is skipped if it
                 // is already held.
                 if(off!=null&&!ReferenceEquals(p.LeftItem,off)&&!p.EquipItem(off,true))throw new InvalidOperationException("Native off-hand equip rejected.");

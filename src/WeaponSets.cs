@@ -23,7 +23,7 @@ namespace RPGEquipment {
             return id;
         }
         internal static ItemDrop.ItemData Get(Player p,int set,bool offhand)=>WeaponSetRules.Unique(p.GetInventory().GetAllItems(),Identity,Saved(p,set,offhand));
-        internal static bool Locked(Player p,int set){var i=Get(p,set,false);return i!=null&&WeaponSetRules.LocksOffhand((int)i.m_shared.m_itemType);}
+        internal static bool Locked(Player p,int set){var primary=Get(p,set,false);return primary!=null&&WeaponSetRules.LocksOffhand((int)primary.m_shared.m_itemType);}
         internal static bool Accepts(Player p,int set,bool offhand,ItemDrop.ItemData item){
             if(item==null)return true;int type=(int)item.m_shared.m_itemType;
             if(!offhand)return WeaponSetRules.Primary(type);
