@@ -259,9 +259,9 @@ namespace RPGEquipment
             // Five items per page; the page is clamped so the arrow buttons can run past either
             // end safely, and an empty list still shows page 1 of 1.
             int pages = Math.Max(1, (int)Math.Ceiling(all.Length / 5.0)); page = Math.Max(0, Math.Min(page, pages - 1));
-            int row = 0; foreach (var original in all.Skip(page * 5).Take(5))
+            int row = 0; foreach (var item in all.Skip(page * 5).Take(5))
             {
-                var item = original; string text = Localization.instance.Localize(item.m_shared.m_name) + (item.m_stack > 1 ? " x" + item.m_stack : "");
+                string text = Localization.instance.Localize(item.m_shared.m_name) + (item.m_stack > 1 ? " x" + item.m_stack : "");
                 // The item may have left the backpack while the picker was open; then the picker
                 // just closes. A refused assignment keeps the picker open to pick again.
                 var button = Button(picker, "", 10, 44 + row * 43, 280, 40, () => { if (!player.GetInventory().ContainsItem(item)) { ClosePicker(); return; } if (!AssignSlot(selecting, item)) return; ClosePicker(); RefreshNow(); });
@@ -296,7 +296,7 @@ namespace RPGEquipment
             int pages = (int)Math.Ceiling(KeyBindings.Choices.Length / 16.0); keyPage = Math.Max(0, Math.Min(keyPage, pages - 1));
             // SetKey returns null on success; any other value is a message shown in place, leaving
             // the key page open. Modifiers are always stored as their left-hand keys.
-            int i = 0; foreach (var key in KeyBindings.Choices.Skip(keyPage * 16).Take(16)) { var copy = key; var b = Button(picker, key.ToString().Replace("Alpha", ""), 10 + i % 4 * 72, 77 + i / 4 * 32, 64, 27, () => { var modifiers = new List<KeyCode>(); if (ctrl) modifiers.Add(KeyCode.LeftControl); if (alt) modifiers.Add(KeyCode.LeftAlt); if (shift) modifiers.Add(KeyCode.LeftShift); string result = plugin.SetKey(bindingSlot, copy, modifiers.ToArray()); if (result == null) { ClosePicker(); nextUpdate = 0; } else { bindingMessage = result; DrawKeys(); } }); AddTooltip(b.gameObject).m_text = key.ToString(); i++; }
+            int i = 0; foreach (var key in KeyBindings.Choices.Skip(keyPage * 16).Take(16)) { var b = Button(picker, key.ToString().Replace("Alpha", ""), 10 + i % 4 * 72, 77 + i / 4 * 32, 64, 27, () => { var modifiers = new List<KeyCode>(); if (ctrl) modifiers.Add(KeyCode.LeftControl); if (alt) modifiers.Add(KeyCode.LeftAlt); if (shift) modifiers.Add(KeyCode.LeftShift); string result = plugin.SetKey(bindingSlot, key, modifiers.ToArray()); if (result == null) { ClosePicker(); nextUpdate = 0; } else { bindingMessage = result; DrawKeys(); } }); AddTooltip(b.gameObject).m_text = key.ToString(); i++; }
             Text(picker, bindingMessage, 10, 208, 280, 39, 12, Muted);
             Button(picker, "<", 10, 250, 35, 26, () => { keyPage--; DrawKeys(); }); Text(picker, (keyPage + 1) + "/" + pages, 54, 253, 50, 22, 13, Muted); Button(picker, ">", 106, 250, 35, 26, () => { keyPage++; DrawKeys(); });
             Button(picker, "Unbind", 202, 250, 88, 26, () => { plugin.SetKey(bindingSlot, KeyCode.None, new KeyCode[0]); ClosePicker(); nextUpdate = 0; });
